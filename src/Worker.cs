@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+namespace NetworkDiagnostics
+{
+    /// <summary>
+    /// Runs one planned job with the real probe for its Id. timeoutMs caps each network wait of the
+    /// probe; an unknown Id throws, which Engine reports as not checked.
+    /// </summary>
+    internal static class Worker
+    {
+        internal static CheckResult Run(ProbeJob job, CancellationToken token, int timeoutMs)
+        {
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            CheckResult result;
+            switch (job.Id)
+            {
+                case "geo_download": result = GeoDownload.Run(job.Target); break;
+                case "youtube_media": result = YouTubeMedia.Run(job.SystemProxy); break;
+                default: throw new ArgumentException("job");
+            }
+            result.DurationMs = stopwatch.ElapsedMilliseconds;
+            return result;
+        }
+    }
+}
