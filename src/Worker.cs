@@ -18,6 +18,9 @@ namespace NetworkDiagnostics
             {
                 case "geo_download": result = GeoDownload.Run(job.Target); break;
                 case "youtube_media": result = YouTubeMedia.Run(job.SystemProxy); break;
+                case "dns": result = NetworkProbes.Dns(job.Target, token, timeoutMs); break;
+                case "tcp": result = NetworkProbes.Tcp(job.Target, token, timeoutMs); break;
+                case "https": result = NetworkProbes.Https(job.Target, job.SystemProxy, token, timeoutMs); break;
                 default: throw new ArgumentException("job");
             }
             result.DurationMs = stopwatch.ElapsedMilliseconds;
