@@ -21,6 +21,9 @@ namespace NetworkDiagnostics
                 case "dns": result = NetworkProbes.Dns(job.Target, token, timeoutMs); break;
                 case "tcp": result = NetworkProbes.Tcp(job.Target, token, timeoutMs); break;
                 case "https": result = NetworkProbes.Https(job.Target, job.SystemProxy, token, timeoutMs); break;
+                case "happ_log": result = FileProbes.Log(job.LogPath); break;
+                case "happ_profile": result = FileProbes.Profile(job.FilePath); break;
+                case "local_geo": result = FileProbes.LocalGeo(job.FilePath, job.Target); break;
                 default: throw new ArgumentException("job");
             }
             result.DurationMs = stopwatch.ElapsedMilliseconds;
