@@ -24,6 +24,16 @@ namespace NetworkDiagnostics
                 case "happ_log": result = FileProbes.Log(job.LogPath); break;
                 case "happ_profile": result = FileProbes.Profile(job.FilePath); break;
                 case "local_geo": result = FileProbes.LocalGeo(job.FilePath, job.Target); break;
+                case "system": result = SystemProbes.Windows(); break;
+                case "adapters": result = SystemProbes.Adapters(); break;
+                case "proxy": result = SystemProbes.Proxy(); break;
+                case "routes": result = SystemProbes.Routes(); break;
+                case "services": result = SystemProbes.Services(); break;
+                case "apps": result = SystemProbes.Apps(); break;
+                case "security": result = SystemProbes.Security(); break;
+                case "certificates": result = SystemProbes.Certificates(); break;
+                case "events": result = SystemProbes.Events(); break;
+                case "hosts": result = SystemProbes.Hosts(); break;
                 default: throw new ArgumentException("job");
             }
             result.DurationMs = stopwatch.ElapsedMilliseconds;
