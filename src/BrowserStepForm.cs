@@ -19,7 +19,7 @@ namespace NetworkDiagnostics {
 
         internal BrowserStepForm() {
             Text = "Шаг в браузере"; Font = new Font("Segoe UI", 10F); AutoScaleMode = AutoScaleMode.Dpi;
-            ClientSize = new Size(580, 420); StartPosition = FormStartPosition.CenterParent; MinimizeBox = false; MaximizeBox = false;
+            ClientSize = new Size(580, 310); StartPosition = FormStartPosition.CenterParent; MinimizeBox = false; MaximizeBox = false;
             var layout = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16), AutoScroll = true };
             Controls.Add(layout);
             layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(540, 0), Text = "Откройте тестовый ролик в своём браузере, попробуйте его воспроизвести и отметьте, что получилось. Cookies, история и экран не собираются." });
