@@ -208,12 +208,13 @@ namespace NetworkDiagnostics {
             }
         }
         /// <summary>
-        /// Closing during a run is always vetoed at first; if the user agrees, cancellation is
-        /// requested and the close is retried from Start's finally block.
+        /// Closing during a run is always vetoed at first; if the user agrees, the window closes at
+        /// once when the run ended meanwhile, else cancellation is requested and the close is
+        /// retried from Start's finally block.
         /// </summary>
         private void OnFormClosingRequested(object sender, FormClosingEventArgs e) {
             if (!running) return; e.Cancel = true;
-            if (MessageBox.Show(this, "Остановить проверку и закрыть окно? Частичный отчёт не будет сохранён.", "Закрыть диагностику", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) { closeAfterCancel = true; CancelRun(); }
+            if (MessageBox.Show(this, "Остановить проверку и закрыть окно? Частичный отчёт не будет сохранён.", "Закрыть диагностику", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) { if (!running) { e.Cancel = false; return; } closeAfterCancel = true; CancelRun(); }
         }
         /// <summary>
         /// Fills the form from a ready-made report without running checks; setting consent and the

@@ -69,6 +69,32 @@ namespace NetworkDiagnostics.Tests
         }
 
         [Fact]
+        public void CloseAgreedToAfterTheRunEndedClosesTheWindow()
+        {
+            MainForm form = new MainForm();
+            try
+            {
+                form.Show();
+                Field<CheckBox>(form, "consent").Checked = true;
+                Field<Button>(form, "start").PerformClick();
+                System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
+                answer.Tick += (_, __) =>
+                {
+                    if (Field<bool>(form, "running")) return;
+                    foreach (Form open in Application.OpenForms)
+                    {
+                        Button yes = All<Button>(open).Find(button => button.Text == "Yes");
+                        if (yes != null) { answer.Stop(); yes.PerformClick(); return; }
+                    }
+                };
+                answer.Start();
+                form.Close();
+                Until(() => form.IsDisposed);
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
         public void PreviewShowsAFinishedReport()
         {
             DiagnosticReport sample = new DiagnosticReport { Issue = Engine.YouTubeIssue };
