@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 
 namespace NetworkDiagnostics
 {

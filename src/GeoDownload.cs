@@ -1,18 +1,10 @@
 using System;
 using System.IO;
-using System.Management;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Security;
-using System.Resources;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
-
 
 namespace NetworkDiagnostics
 {
