@@ -103,10 +103,10 @@ namespace NetworkDiagnostics {
             ConfigureButton(save, "Сохранить отчёт ZIP"); save.Enabled = false; save.Click += Save;
             buttonRow.Controls.Add(start, 0, 0); buttonRow.Controls.Add(cancel, 1, 0); buttonRow.Controls.Add(save, 2, 0); layout.Controls.Add(buttonRow, 0, 5);
 
-            var status_row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
-            status_row.RowStyles.Add(new RowStyle(SizeType.Absolute, 27));
-            status_row.RowStyles.Add(new RowStyle(SizeType.Absolute, 16));
-            status.Text = "Готово к проверке. Права администратора не нужны."; status.Dock = DockStyle.Fill; status.AutoEllipsis = true; progress.Dock = DockStyle.Fill; status_row.Controls.Add(status, 0, 0); status_row.Controls.Add(progress, 0, 1); layout.Controls.Add(status_row, 0, 6);
+            var statusRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
+            statusRow.RowStyles.Add(new RowStyle(SizeType.Absolute, 27));
+            statusRow.RowStyles.Add(new RowStyle(SizeType.Absolute, 16));
+            status.Text = "Готово к проверке. Права администратора не нужны."; status.Dock = DockStyle.Fill; status.AutoEllipsis = true; progress.Dock = DockStyle.Fill; statusRow.Controls.Add(status, 0, 0); statusRow.Controls.Add(progress, 0, 1); layout.Controls.Add(statusRow, 0, 6);
 
             tabs.Dock = DockStyle.Fill; AddTab("Ход проверки", log); AddTab("Итог", summary);
             var privacy = new TextBox(); AddTab("Что собирается", privacy);
@@ -119,7 +119,7 @@ namespace NetworkDiagnostics {
             // The observation is attached to the existing report and findings are recomputed, so a
             // ZIP saved before this step lacks it; the status text asks for a new save. Ignored
             // when no report exists.
-            browserStep.Click += (s2, e2) => { using (BrowserStepForm step = new BrowserStepForm()) if (step.ShowDialog(this) == DialogResult.OK && report != null) { report.BrowserObservation = step.Observation; report.BrowserObservationUtc = DateTime.UtcNow.ToString("o"); Findings.Fill(report); summary.Text = Reports.Brief(report); tabs.SelectedIndex = 1; status.Text = "Наблюдение добавлено. Сохраните новый ZIP для поддержки."; } };
+            browserStep.Click += (_, __) => { using (BrowserStepForm step = new BrowserStepForm()) if (step.ShowDialog(this) == DialogResult.OK && report != null) { report.BrowserObservation = step.Observation; report.BrowserObservationUtc = DateTime.UtcNow.ToString("o"); Findings.Fill(report); summary.Text = Reports.Brief(report); tabs.SelectedIndex = 1; status.Text = "Наблюдение добавлено. Сохраните новый ZIP для поддержки."; } };
             stepLayout.Controls.Add(browserStep);
             stepPage.Controls.Add(stepLayout); tabs.TabPages.Add(stepPage);
             var footer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 }; footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180)); footer.Controls.Add(new Label { Text = "Локальный ZIP · автоотправки нет", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 9F), AutoEllipsis = true });
@@ -162,7 +162,7 @@ namespace NetworkDiagnostics {
             running = true; ToggleControls(); tabs.SelectedIndex = 0; cancellation = new CancellationTokenSource();
             // Progress<T> created on the UI thread posts callbacks back to it, so controls can be
             // updated directly. IsDisposed guards callbacks queued after the form closed.
-            var report_progress = new Progress<ProgressUpdate>(delegate (ProgressUpdate update) {
+            var reportProgress = new Progress<ProgressUpdate>(delegate (ProgressUpdate update) {
                 // Percentage is clamped to 0–100 and Total 0 maps to 0; e.g. 7 of 20 gives 35.
                 if (IsDisposed) return; progress.Value = Math.Max(0, Math.Min(100, update.Total == 0 ? 0 : update.Completed * 100 / update.Total));
                 status.Text = update.Completed + "/" + update.Total + " · " + update.Text;
@@ -171,7 +171,7 @@ namespace NetworkDiagnostics {
             try {
                 // The combo text, optional log path and file selection are read once here; changes
                 // are blocked by ToggleControls until the run ends.
-                report = await new Engine().RunAsync(Convert.ToString(issue.SelectedItem), logPath, report_progress, cancellation.Token, selectedFiles);
+                report = await new Engine().RunAsync(Convert.ToString(issue.SelectedItem), logPath, reportProgress, cancellation.Token, selectedFiles);
                 // The live log is replaced by the full detail text once the run returns.
                 log.Text = Reports.CheckDetails(report);
                 summary.Text = Reports.Brief(report); summary.SelectionStart = 0; summary.SelectionLength = 0; tabs.SelectedIndex = 1;
