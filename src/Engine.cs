@@ -107,7 +107,7 @@ namespace NetworkDiagnostics
             if (job.Id == "youtube_media")
             {
                 result.Data["channel"] = job.SystemProxy ? "system_proxy" : "socket_no_http_proxy";
-                result.Data["test_video"] = "jNQXAC9IVRw";
+                result.Data["test_video"] = YouTubeMedia.VideoId;
                 result.Data["playback"] = "not_checked";
             }
             if (job.Id == "geo_download")

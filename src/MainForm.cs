@@ -72,7 +72,7 @@ namespace NetworkDiagnostics {
             issueRow.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             issueRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 152)); issueRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             issueRow.Controls.Add(new Label { Text = "Что не работает?", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
-            issue.DropDownStyle = ComboBoxStyle.DropDownList; issue.Items.AddRange(new object[] { "Геофайлы / ошибка сертификата", "YouTube", "Соединение в целом" }); issue.SelectedIndex = 0; issue.Dock = DockStyle.Fill; issue.Margin = new Padding(3, 9, 3, 3); issue.AccessibleName = "Выбор проблемы"; issueRow.Controls.Add(issue);
+            issue.DropDownStyle = ComboBoxStyle.DropDownList; issue.Items.AddRange(new object[] { Engine.GeoIssue, Engine.YouTubeIssue, Engine.GeneralIssue }); issue.SelectedIndex = 0; issue.Dock = DockStyle.Fill; issue.Margin = new Padding(3, 9, 3, 3); issue.AccessibleName = "Выбор проблемы"; issueRow.Controls.Add(issue);
             // The scope text and the geo-file button both follow the selected item's display
             // string, so Engine must recognise these exact combo texts.
             var scope = new Label { Text = Engine.Scope(Convert.ToString(issue.SelectedItem)), Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9F), AccessibleName = "Что проверяет выбранный сценарий" };
