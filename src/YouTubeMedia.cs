@@ -203,7 +203,7 @@ namespace NetworkDiagnostics {
                     // The body is never buffered beyond the maximum, whatever Content-Length the
                     // server claims.
                     while (data.Length < maximum) {
-                        int read = responseStream.Read(buffer, 0, (int)Math.Min((long)buffer.Length, maximum - data.Length));
+                        int read = responseStream.Read(buffer, 0, (int)Math.Min(buffer.Length, maximum - data.Length));
                         if (read == 0) break;
                         data.Write(buffer, 0, read);
                     }
