@@ -52,16 +52,16 @@ namespace NetworkDiagnostics
                 using (var memory = new MemoryStream())
                 using (var stream = response.GetResponseStream())
                 {
-                    var buffer = new byte[16 * 1024]; var truncated = false;
+                    var buffer = new byte[16 * 1024]; var ended = false;
                     // Each read is capped at the remaining room, so the buffer never grows past
                     // Limit. For example, with 4194000 bytes held, the next read asks for at most
                     // 304 bytes.
-                    while (memory.Length < Limit) { var count = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, Limit - memory.Length)); if (count == 0) { truncated = true; break; } memory.Write(buffer, 0, count); }
+                    while (memory.Length < Limit) { var count = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, Limit - memory.Length)); if (count == 0) { ended = true; break; } memory.Write(buffer, 0, count); }
                     // When the server sends a length, the body counts as complete only if the
                     // bytes read equal that length. Without a length, it is complete only if the
                     // stream ended before the limit was reached. With an unknown length, a body of
                     // exactly 4 MiB is therefore reported as unconfirmed.
-                    var complete = response.ContentLength >= 0 ? response.ContentLength == memory.Length : truncated;
+                    var complete = response.ContentLength >= 0 ? response.ContentLength == memory.Length : ended;
                     check.Data["bytes"] = memory.Length;
                     if (!complete) { check.Summary = "Прочитан лимит 4 МиБ, конец геофайла не подтверждён; полная загрузка не проверена."; return check; }
                     check.Data["full_download"] = true;
